@@ -59,7 +59,7 @@ public partial class ActivationWindow : Window
 
         // Runs after the trial block so a licensed state reuses the same button as a plain
         // "Continue".
-        if (_state.Kind == AccessKind.Licensed)
+        if (_state.Kind == AccessKind.Subscription)
         {
             BtnContinueTrial.IsVisible = true;
             BtnContinueTrial.Content = "Continue";
@@ -106,7 +106,7 @@ public partial class ActivationWindow : Window
 
     private void OnContinueTrialClick(object sender, RoutedEventArgs e)
     {
-        if (_state.Kind == AccessKind.Licensed)
+        if (_state.Kind == AccessKind.Subscription)
         {
             Allowed = true;
             Close();

@@ -125,3 +125,12 @@ public sealed class LogEntry
         return LogKind.Info;
     }
 }
+
+public enum LogKind
+{
+    Info,
+    Ok,
+    Gsm,
+    Client,
+    Error
+}

@@ -6,9 +6,15 @@ namespace EthernetBridgeConnector.Licensing;
 /// <summary>Validates subscription keys and registers device trials with the license server.</summary>
 public static class LicenseService
 {
-    public const string ValidateUrl = "https://lorrovan.com/validate-subscription-http.php";
-    public const string TrialUrl = "https://lorrovan.com/register-device-trial.php";
-    public const string PricingUrl = "https://lorrovan.com/pricing.php";
+    public static string ValidateUrl => ServerBase + "/validate-subscription-http.php";
+    public static string TrialUrl => ServerBase + "/register-device-trial.php";
+    public static string PricingUrl => ServerBase + "/pricing.php";
+
+    /// <summary>The license server's base address; EBC_LICENSE_SERVER, when set, points it at another server.</summary>
+    private static string ServerBase =>
+        Environment.GetEnvironmentVariable("EBC_LICENSE_SERVER") is { Length: > 0 } server
+            ? server.TrimEnd('/')
+            : "https://lorrovan.com";
     public const string ProductName = "EthernetBridgeConnector/1.2";
 
     private static readonly HttpClient Http = new()

@@ -3,15 +3,6 @@ using System.IO;
 
 namespace EthernetBridgeConnector.Licensing;
 
-public sealed class StoredLicense
-{
-    public string Key { get; set; } = "";
-    public string? PlanType { get; set; }
-    public string? ExpiresAt { get; set; }
-    public string? LastValidated { get; set; }
-    public string MachineId { get; set; } = "";
-}
-
 public static class LicenseStore
 {
     public static StoredLicense? Load()

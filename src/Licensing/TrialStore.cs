@@ -3,18 +3,6 @@ using System.IO;
 
 namespace EthernetBridgeConnector.Licensing;
 
-public sealed class StoredTrial
-{
-    public DateTime StartedUtc { get; set; }
-    public DateTime EndsUtc { get; set; }
-    public string MachineId { get; set; } = "";
-
-    public bool IsActive => DateTime.UtcNow < EndsUtc;
-
-    public TimeSpan Remaining =>
-        IsActive ? EndsUtc - DateTime.UtcNow : TimeSpan.Zero;
-}
-
 public static class TrialStore
 {
     public const int TrialDays = 3;
