@@ -62,7 +62,7 @@ public sealed class LogEntry
         var bridge = "";
         var message = rawLine;
 
-        var timedMatch = Regex.Match(rawLine, @"^\[([^\]]+)\]\s*(.*)$");
+        var timedMatch = Regex.Match(rawLine, @"^\[([^\]]+)\]\s*(.*)$", RegexOptions.Singleline);
         if (timedMatch.Success)
         {
             var first = timedMatch.Groups[1].Value;
@@ -74,7 +74,7 @@ public sealed class LogEntry
                 time = first;
                 // Only a second bracket right after a time is taken as the bridge name; without a
                 // time, just one bracket is read.
-                var bridgeMatch = Regex.Match(rest, @"^\[([^\]]+)\]\s*(.*)$");
+                var bridgeMatch = Regex.Match(rest, @"^\[([^\]]+)\]\s*(.*)$", RegexOptions.Singleline);
                 if (bridgeMatch.Success)
                 {
                     bridge = bridgeMatch.Groups[1].Value;

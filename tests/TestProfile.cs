@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using EthernetBridgeConnector;
 using Xunit;
 
@@ -36,6 +37,20 @@ public abstract class TestProfile : IDisposable
         window.GetLogicalDescendants().OfType<Button>().First(b => b.Content is string s && s.StartsWith(content));
 
     protected static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Runs the dispatcher until the condition holds, for at most five seconds.</summary>
+    protected static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        Assert.True(done());
+    }
+
+    protected static string MessageShown(Window owner) =>
+        owner.OwnedWindows.Last().GetLogicalDescendants().OfType<TextBlock>().First().Text ?? "";
 
     public virtual void Dispose()
     {
