@@ -131,7 +131,7 @@ public partial class ActivationWindow : Window
             // UseShellExecute must be true on .NET for a URL to open in the default browser.
             Process.Start(new ProcessStartInfo
             {
-                FileName = "https://vendor.example/pricing.php",
+                FileName = LicenseService.PricingUrl,
                 UseShellExecute = true
             });
         }
