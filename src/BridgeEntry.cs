@@ -34,7 +34,6 @@ public sealed class BridgeEntry : INotifyPropertyChanged, IDisposable
         {
             _serverStatus = status;
             OnPropertyChanged(nameof(Status));
-            OnPropertyChanged(nameof(ClientCount));
         };
     }
 
