@@ -15,6 +15,7 @@ public static class LicenseService
         Environment.GetEnvironmentVariable("EBC_LICENSE_SERVER") is { Length: > 0 } server
             ? server.TrimEnd('/')
             : "https://lorrovan.com";
+
     public const string ProductName = "EthernetBridgeConnector/1.2";
 
     private static readonly HttpClient Http = new()
