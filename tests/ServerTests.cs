@@ -28,6 +28,15 @@ public class ServerTests : TestProfile
         return text;
     }
 
+    /// <summary>Lists the stand-in modem as the dialog's only serial port, selected.</summary>
+    private void OfferModemPort(AddBridgeDialog dialog)
+    {
+        var ports = Find<ComboBox>(dialog, "CmbComPort");
+        ports.Items.Clear();
+        ports.Items.Add(_modem.Port);
+        ports.SelectedIndex = 0;
+    }
+
     [AvaloniaFact]
     public async Task Bridge_Start_RelaysTcpClientAndModemAndStopClosesThem()
     {
@@ -91,10 +100,7 @@ public class ServerTests : TestProfile
         var dialog = new AddBridgeDialog(new[] { "/dev/ttyUSB0" }, new[] { 5000 }, 5001);
         dialog.Show();
         Assert.Equal(("Modem 2", "5001"), (Find<TextBox>(dialog, "TxtName").Text, Find<TextBox>(dialog, "TxtTcpPort").Text));
-        var ports = Find<ComboBox>(dialog, "CmbComPort");
-        ports.Items.Clear();
-        ports.Items.Add(_modem.Port);
-        ports.SelectedIndex = 0;
+        OfferModemPort(dialog);
 
         Find<TextBox>(dialog, "TxtTcpPort").Text = "5000";
         Click(ButtonWith(dialog, "Add"));
@@ -114,10 +120,7 @@ public class ServerTests : TestProfile
         window.Show();
         Click(ButtonWith(window, "Add bridge"));
         var dialog = Assert.IsType<AddBridgeDialog>(Assert.Single(window.OwnedWindows));
-        var ports = Find<ComboBox>(dialog, "CmbComPort");
-        ports.Items.Clear();
-        ports.Items.Add(_modem.Port);
-        ports.SelectedIndex = 0;
+        OfferModemPort(dialog);
         Find<TextBox>(dialog, "TxtTcpPort").Text = StandInModem.FreeTcpPort().ToString();
         Click(ButtonWith(dialog, "Add"));
         var bridges = Find<ListBox>(window, "LstBridges");
