@@ -27,6 +27,10 @@ namespace EthernetBridgeConnector
                 var stream = _stream;
                 if (stream == null) return; // Disconnected before we started
                 byte[] buffer = new byte[4096];
+                // One decoder for the whole connection keeps a multi-byte UTF-8 character that is
+                // split across two reads until its last byte arrives.
+                var decoder = System.Text.Encoding.UTF8.GetDecoder();
+                char[] chars = new char[System.Text.Encoding.UTF8.GetMaxCharCount(buffer.Length)];
                 while (Client.Connected)
                 {
                     // Blocks until data arrives; a read of zero bytes means the peer closed, which
@@ -34,9 +38,7 @@ namespace EthernetBridgeConnector
                     int bytesRead = stream.Read(buffer, 0, buffer.Length);
                     if (bytesRead == 0)
                         break; // client closed connection
-                    // A multi-byte UTF-8 character split across two reads decodes as replacement
-                    // characters in each chunk.
-                    string received = System.Text.Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                    string received = new string(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
                     _bridge.Log($"Client {ClientEndPoint}: {received}");
                     // Forward to serial port
                     _bridge.SendToSerial(received.Trim());
