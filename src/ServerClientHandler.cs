@@ -57,13 +57,21 @@ namespace EthernetBridgeConnector
         }
 
         /// <summary>
-        /// Returns silently once Disconnect has cleared the stream.
+        /// Returns silently once Disconnect has begun, also when it closes the stream mid-write.
         /// </summary>
         public void SendMessage(string message) 
         {
-            if (_stream is null) return;
+            var stream = _stream;
+            if (stream is null) return;
             byte[] data = System.Text.Encoding.UTF8.GetBytes(message);
-            _stream.Write(data, 0, data.Length);
+            try
+            {
+                stream.Write(data, 0, data.Length);
+            }
+            catch (Exception) when (Volatile.Read(ref _disconnectGate) != 0)
+            {
+                // Disconnect closed the stream during the write.
+            }
         }
 
         public void Disconnect()
