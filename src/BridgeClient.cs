@@ -30,7 +30,15 @@ namespace EthernetBridgeConnector
             if (_connected) return;
 
             var tcp = new TcpClient();
-            tcp.Connect(host.Trim(), port);
+            try
+            {
+                tcp.Connect(host.Trim(), port);
+            }
+            catch
+            {
+                tcp.Dispose();
+                throw;
+            }
             _tcp = tcp;
             _stream = tcp.GetStream();
             _connected = true;
@@ -104,13 +112,15 @@ namespace EthernetBridgeConnector
         private void ReceiveLoop()
         {
             var buffer = new byte[4096];
+            var decoder = Encoding.UTF8.GetDecoder();
+            var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
             try
             {
                 while (_connected && _tcp != null && _tcp.Connected && _stream != null)
                 {
                     var bytesRead = _stream.Read(buffer, 0, buffer.Length);
                     if (bytesRead == 0) break;
-                    var response = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                    var response = new string(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
                     Log("Server: " + response);
                 }
             }
