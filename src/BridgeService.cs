@@ -168,13 +168,13 @@ namespace EthernetBridgeConnector
 
                     if (command.Length == 1 && command[0] == '\x1A')
                     {
-                        _serialPort!.Write(new byte[] { 0x1A }, 0, 1);
+                        sp.Write(new byte[] { 0x1A }, 0, 1);
                         Log("→ GSM: ^Z (Ctrl+Z)");
                         return;
                     }
 
                     var cleanCommand = command.Replace("\r", "").Replace("\n", "");
-                    _serialPort!.Write(cleanCommand + "\r");
+                    sp.Write(cleanCommand + "\r");
                     Log("→ GSM: " + command);
                 }
                 catch (Exception ex)
@@ -230,13 +230,13 @@ namespace EthernetBridgeConnector
 
             if (command.Length == 1 && command[0] == '\x1A')
             {
-                _serialPort.Write(new byte[] { 0x1A }, 0, 1);
+                sp.Write(new byte[] { 0x1A }, 0, 1);
                 Log("→ GSM: ^Z (Ctrl+Z)");
                 return;
             }
 
             var cleanCommand = command.Replace("\r", "").Replace("\n", "");
-            _serialPort.Write(cleanCommand + "\r");
+            sp.Write(cleanCommand + "\r");
             Log("→ GSM: " + command);
         }
 
