@@ -1,6 +1,4 @@
 using System;
-using System.IO.Ports;
-using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Globalization;
-using System.IO.Ports;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
